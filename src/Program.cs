@@ -1,0 +1,10 @@
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddSingleton(new BTSR.BTSR("settings.json"));
+builder.WebHost.UseStaticWebAssets();
+var app = builder.Build();
+app.UseStaticFiles();
+app.UseAntiforgery();
+app.MapRazorComponents<BtsrMonitor.App>().AddInteractiveServerRenderMode();
+app.Run();
